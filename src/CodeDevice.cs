@@ -126,7 +126,7 @@ namespace DirectConnect
             
             // The handle text is hexadecimal digits, for example "1A2B" gives 0x1A2B. HexNumber
             // does not accept a "0x" prefix.
-            _deviceHandle = IntPtr.Parse(Handlelist[0].InnerXml, System.Globalization.NumberStyles.HexNumber);                                                         
+            _deviceHandle = new IntPtr(long.Parse(Handlelist[0].InnerXml, System.Globalization.NumberStyles.HexNumber));                                                         
             _onUploadFileProgress=UploadFileProgressCallback;
 
             // Only these three types are opened. For the others, success keeps its default of 0
@@ -265,7 +265,7 @@ namespace DirectConnect
         /// Receives data from the device. It raises OnDeviceDataEvent for every non-empty buffer
         /// and parses full reader-info packets into the properties.
         /// </summary>
-        public IntPtr _recieveDataNotification(IntPtr handle, Code_DataType type, IntPtr bufferData, uint buffsize)
+        public int _recieveDataNotification(IntPtr handle, Code_DataType type, IntPtr bufferData, uint buffsize)
         {
             int datalength = (int)buffsize;
                         
@@ -1053,7 +1053,7 @@ namespace DirectConnect
                 /// </summary>
                 public int CompareTo(CodeUtil.CodeDevice dev)
                 {
-                    if (IntPtr.Parse(this.path.Substring(3)) >= IntPtr.Parse(dev.path.Substring(3)))
+                    if (long.Parse(this.path.Substring(3)) >= long.Parse(dev.path.Substring(3)))
                     {
                         return 1;
                     }
@@ -1347,7 +1347,7 @@ namespace DirectConnect
             {
                 // Same ordering as the nested CodeDevice. Equal numbers return 1 and short paths
                 // throw.
-                if (IntPtr.Parse(this.path.Substring(3)) >= IntPtr.Parse(dev.path.Substring(3)))
+                if (long.Parse(this.path.Substring(3)) >= long.Parse(dev.path.Substring(3)))
                 {
                     return 1;
                 }

@@ -20,9 +20,9 @@ using System.Xml;
 using DirectConnect.Properties;
 using System.Text;
 using System.Runtime.InteropServices;
-using static CodeDevice8200;
-using static CodeDevice8200.CodeUtil;
-using static CodeDevice8200.CodeUtil.NativeMethods;
+using static DirectConnect.CodeDevice8200;
+using static DirectConnect.CodeDevice8200.CodeUtil;
+using static DirectConnect.CodeDevice8200.CodeUtil.NativeMethods;
 
 namespace DirectConnect
 {
@@ -1020,7 +1020,7 @@ namespace DirectConnect
 
                 if (status == 0)
                 {
-                    reader.DeviceStatus = DeviceStatusOptions.Ready;
+                    reader.DeviceStatus = CodeDevice8200.DeviceStatusOptions.Ready;
 
                     for (int idx = 0; idx < DeviceList.Count; ++idx)
                     {
@@ -1054,7 +1054,7 @@ namespace DirectConnect
             
         }
         
-        public int _receiveDataNotification(IntPtr handle, Code_DataType type, IntPtr bufferPtr, int buffsize)
+        public int _receiveDataNotification(IntPtr handle, CodeUtil.Code_DataType type, IntPtr bufferPtr, int buffsize)
         {
             buffer = receiveDataBufferHelper(bufferPtr, buffsize);
             
@@ -1080,7 +1080,7 @@ namespace DirectConnect
             return 0;
         }
 
-        private string receiveDataBufferHelper(IntPtr bufferData, IntPtr buffsize)
+        private string receiveDataBufferHelper(IntPtr bufferData, int buffsize)
         {
 
   
@@ -1196,7 +1196,7 @@ namespace DirectConnect
         
         private string GetVersion()
         {
-            return "1.1.15+0ededa9047".Split('+', 2).First() ?? "";
+            return "1.1.15+0ededa9047".Split(new[] { '+' }, 2).First() ?? "";
         }
 
         private void InitializeComponent()
