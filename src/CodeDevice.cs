@@ -83,6 +83,7 @@ namespace DirectConnect
             // Kept in a field so the delegate handed to native downloads stays reachable as long
             // as this object is.
             _downloadProgressNotification = downloadprogress;
+            _recieveData = (handle, type, bufferData, buffsize) => _recieveDataNotification(handle, (Code_DataType)type, bufferData, (uint)buffsize);
             
             XmlDocument doc = new XmlDocument();            
             doc.LoadXml(_deviceInfo);
