@@ -88,6 +88,42 @@ static void log_command(intptr_t handle, const char *command, int command_size)
     fclose(log);
 }
 
+/* One delivery through a callback. */
+struct delivery
+{
+    char *text;
+    long length;
+    intptr_t handle;
+    receive_data receive_callback;
+};
+
+static void *deliver(void *argument)
+{
+    struct delivery *delivery = argument;
+    if (delivery->receive_callback)
+    {
+        delivery->receive_callback(delivery->handle, CodeData_Packet, delivery->text, (int)delivery->length);
+    }
+    else if (hw_callback)
+    {
+        char *xml = strchr(delivery->text, '\n');
+        xml = xml ? xml + 1 : delivery->text + delivery->length;
+        hw_callback(atoi(delivery->text), xml, (int)strlen(xml));
+    }
+    return NULL;
+}
+
+/* Each callback runs on a thread of its own that ends with it, so that the runtime it calls into
+ * does not wait for the watching thread at exit. */
+static void deliver_on_own_thread(char *text, long length, intptr_t handle, receive_data receive_callback)
+{
+    struct delivery delivery = { text, length, handle, receive_callback };
+    pthread_t thread;
+    if (pthread_create(&thread, NULL, deliver, &delivery) == 0)
+        pthread_join(thread, NULL);
+    free(text);
+}
+
 /* Delivers the event file through the hardware-change callback and each <handle>.data file to
  * that handle's receive callback, about twice a second. */
 static void *watch(void *unused)
@@ -105,13 +141,7 @@ static void *watch(void *unused)
         usleep(500000);
         device_file(path, sizeof path, "event");
         if ((text = take_file(path, &length)) != NULL)
-        {
-            char *xml = strchr(text, '\n');
-            xml = xml ? xml + 1 : text + length;
-            if (hw_callback)
-                hw_callback(atoi(text), xml, (int)strlen(xml));
-            free(text);
-        }
+            deliver_on_own_thread(text, length, 0, NULL);
 
         pthread_mutex_lock(&lock);
         count = opened_count;
@@ -124,12 +154,10 @@ static void *watch(void *unused)
         for (i = 0; i < count; i++)
         {
             handle_file(path, sizeof path, handles[i], ".data");
-            if ((text = take_file(path, &length)) != NULL)
-            {
-                if (callbacks[i])
-                    callbacks[i](handles[i], CodeData_Packet, text, (int)length);
+            if ((text = take_file(path, &length)) != NULL && callbacks[i])
+                deliver_on_own_thread(text, length, handles[i], callbacks[i]);
+            else
                 free(text);
-            }
         }
     }
     return NULL;
@@ -227,7 +255,8 @@ int Code_GetBtBatteryInfo(intptr_t handle, char *xml_string, int xml_string_leng
     return device_information(handle, xml_string, xml_string_length);
 }
 
-/* Copies the file into <handle>.download part by part, reporting the percentage after each. */
+/* Logs the download with its file type, then copies the file into <handle>.download part by part,
+ * reporting the percentage after each. */
 int Code_DownloadFile(intptr_t handle, const char *file_name, int file_name_length, int file_type,
                       download_progress progress)
 {
@@ -236,8 +265,9 @@ int Code_DownloadFile(intptr_t handle, const char *file_name, int file_name_leng
     long total, done = 0;
     size_t count;
     (void)file_name_length;
-    (void)file_type;
 
+    snprintf(part, sizeof part, "DownloadFile %d", file_type);
+    log_command(handle, part, (int)strlen(part));
     handle_file(path, sizeof path, handle, ".download");
     in = fopen(file_name, "rb");
     out = in ? fopen(path, "wb") : NULL;
