@@ -1,0 +1,189 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Windows.Devices.Bluetooth;
+using Xunit;
+
+namespace DirectConnect.Tests
+{
+    public class BluetoothModeTests
+    {
+        private const string Address = "AABBCCDDEEFF";
+
+        private static string KeyboardCode(string name) => "\u0001Y\u001D\u0002BTRDSDN\"" + name + "\"\u0003CMMOSCMBK\u0003\u0004";
+
+        private static bool IsPaired() =>
+            BluetoothLEDevice.FromBluetoothAddressAsync(0xAABBCCDDEEFF).Result?.DeviceInformation.Pairing.IsPaired == true;
+
+        private static string Connect(AppSession app)
+        {
+            string name = app.NewName();
+            app.AddReader(Address, name);
+            app.WaitForText("connectedLabel", "Connected to " + name + " device.");
+            AppSession.WaitFor(() => app.Shown("disconnectBtn") ? "" : null, 5);
+            return name;
+        }
+
+        [Fact]
+        public void Start_shows_the_window_and_a_second_start_says_it_is_running_and_exits()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "dc-home-" + Guid.NewGuid().ToString("N"));
+            string display = ":" + new Random().Next(100, 200);
+            using var xvfb = Process.Start("Xvfb", display + " -screen 0 1024x768x24");
+            Thread.Sleep(1000);
+            string folder = Path.GetDirectoryName(typeof(DirectConnect).Assembly.Location);
+            string launcher = Path.GetFullPath(Path.Combine(folder, "../../../../src/bin/Debug/net48/DirectConnect"));
+            Process Start()
+            {
+                var start = new ProcessStartInfo(launcher, Path.Combine(Path.GetDirectoryName(launcher), "DirectConnect.exe"))
+                { UseShellExecute = false, RedirectStandardOutput = true };
+                start.EnvironmentVariables["HOME"] = home;
+                start.EnvironmentVariables["DISPLAY"] = display;
+                return Process.Start(start);
+            }
+            using var first = Start();
+            try
+            {
+                var firstOutput = first.StandardOutput.ReadLineAsync();
+                Assert.True(firstOutput.Wait(15000));
+                Assert.StartsWith("Code", firstOutput.Result);
+                using var second = Start();
+                var secondOutput = second.StandardOutput.ReadLineAsync();
+                // The message box holds the second start before it goes on.
+                Assert.False(secondOutput.Wait(4000));
+                Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false, EnvironmentVariables = { ["DISPLAY"] = display } }).WaitForExit();
+                Assert.True(second.WaitForExit(10000));
+                Assert.Equal(0, second.ExitCode);
+                Assert.False(first.HasExited);
+            }
+            finally
+            {
+                first.Kill();
+                xvfb.Kill();
+                Directory.Delete(home, true);
+            }
+        }
+
+        [Theory]
+        [InlineData("CDC_Keyboard", "Bluetooth Keyboard.")]
+        [InlineData(null, "Bluetooth Keyboard.")]
+        [InlineData("Anything", "Bluetooth Keyboard.")]
+        [InlineData("CDC_UART", "BLE App Mode.")]
+        [InlineData("CDC_BaseStation", "USB Base Station")]
+        public void The_mode_comes_from_the_registry(string productType, string mode)
+        {
+            using var app = new AppSession(productType);
+            Assert.Equal(mode, app.Text("infoLabel"));
+        }
+
+        [Theory]
+        [InlineData("CDC_Keyboard", "\u0001Y\u001D\u0002", "CMMOSCMBK")]
+        [InlineData("CDC_UART", "", "CMMOSCMBU")]
+        public void A_reader_that_takes_the_new_name_is_paired(string productType, string prefix, string mode)
+        {
+            using var app = new AppSession(productType);
+            string name = app.NewName();
+            Assert.Equal(prefix + "BTRDSDN\"" + name + "\"\u0003" + mode + "\u0003\u0004", app.QrText());
+            Assert.False(app.Shown("disconnectBtn"));
+
+            app.AddReader("112233445566", "Code0000");
+            app.AddReader(Address, name);
+            app.WaitForText("connectedLabel", "Connected to " + name + " device.");
+            AppSession.WaitFor(() => app.Shown("disconnectBtn") && IsPaired() ? "" : null, 5);
+        }
+
+        [Fact]
+        public void Refresh_is_offered_when_no_reader_comes_and_starts_again_with_a_new_name()
+        {
+            using var app = new AppSession("CDC_Keyboard");
+            string name = app.NewName();
+            app.WaitForText("problemlabel", "Having problems? Press the Refresh button to try again", 20);
+            Assert.True(app.Shown("refreshBtn"));
+
+            app.Click("refreshBtn");
+            Assert.NotEqual(name, app.NewName());
+            Assert.Equal(KeyboardCode(app.NewName()), app.QrText());
+            Assert.False(app.Shown("refreshBtn"));
+        }
+
+        [Fact]
+        public void Disconnect_unpairs_and_starts_again_with_a_new_name()
+        {
+            using var app = new AppSession("CDC_UART");
+            string name = Connect(app);
+
+            app.Click("disconnectBtn");
+            Assert.NotEqual(name, app.NewName());
+            Assert.False(IsPaired());
+            Assert.False(app.Shown("disconnectBtn"));
+            Assert.Equal("BLE App Mode.", app.Text("infoLabel"));
+        }
+
+        [Fact]
+        public void A_lost_reader_is_looked_for_again_and_after_ten_seconds_keyboard_mode_starts_again()
+        {
+            using var app = new AppSession("CDC_Keyboard");
+            string name = Connect(app);
+            // A reader is watched for once it has been seen connected.
+            AppSession.WaitFor(() => app.Form.checking ? null : "", 5);
+
+            app.RemoveReaders();
+            app.WaitForText("connectedLabel", "Looking for " + name + " device \nto connect again");
+            app.AddReader(Address, name);
+            app.WaitForText("connectedLabel", "Connected to " + name + " device.");
+            // Still connected after the ten seconds, and watched again.
+            AppSession.WaitFor(() => app.Form.checking ? null : "", 20);
+            Assert.StartsWith("Connected to " + name, app.Text("connectedLabel"));
+
+            app.RemoveReaders();
+            app.WaitForText("connectedLabel", "Looking for " + name);
+            string newName = app.NewName(15);
+            Assert.NotEqual(name, newName);
+            Assert.False(IsPaired());
+            Assert.False(app.Shown("disconnectBtn"));
+            Assert.Equal(KeyboardCode(newName), app.QrText());
+            // The restart's Refresh check comes back to the window after 17 s: it must find it open.
+            Thread.Sleep(18000);
+        }
+
+        [Fact]
+        public void Closing_hides_the_window_to_the_tray_a_left_click_shows_it_and_Exit_quits()
+        {
+            var app = new AppSession("CDC_Keyboard");
+            app.Run(() => app.Form.Close());
+            Assert.False(app.Read(() => app.Form.Visible));
+            Assert.True(app.Running);
+            var tray = app.Member<NotifyIcon>("notifyIcon1");
+            Assert.Equal("Running in Background", tray.BalloonTipText);
+            Assert.True(tray.Visible);
+
+            var click = typeof(DirectConnect).GetMethod("notifyIcon1_Click", BindingFlags.Instance | BindingFlags.NonPublic,
+                null, new[] { typeof(object), typeof(MouseEventArgs) }, null);
+            app.Run(() => click.Invoke(app.Form, new object[] { tray, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) }));
+            Assert.True(app.Read(() => app.Form.Visible));
+
+            app.Dispose();
+            Assert.False(app.Running);
+        }
+
+        [Fact]
+        public void CloseApp_true_closes_the_program_and_is_set_back_to_false()
+        {
+            var app = new AppSession("CDC_Keyboard");
+            using (var key = Registry.CurrentUser.CreateSubKey(AppSession.KeyPath))
+            {
+                key.SetValue("CloseApp", "true");
+            }
+            AppSession.WaitFor(() => app.Running ? null : "", 5);
+            using (var key = Registry.CurrentUser.OpenSubKey(AppSession.KeyPath))
+            {
+                Assert.Equal("false", key.GetValue("CloseApp"));
+            }
+            app.Dispose();
+        }
+    }
+}
