@@ -32,9 +32,9 @@ namespace DirectConnect.Tests
         public void Start_shows_the_window_and_a_second_start_says_it_is_running_and_exits()
         {
             string home = Path.Combine(Path.GetTempPath(), "dc-home-" + Guid.NewGuid().ToString("N"));
-            string display = ":" + new Random().Next(100, 200);
-            using var xvfb = Process.Start("Xvfb", display + " -screen 0 1024x768x24");
-            Thread.Sleep(1000);
+            using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1024x768x24")
+            { UseShellExecute = false, RedirectStandardOutput = true });
+            string display = ":" + xvfb.StandardOutput.ReadLine();
             string folder = Path.GetDirectoryName(typeof(DirectConnect).Assembly.Location);
             string launcher = Path.GetFullPath(Path.Combine(folder, "../../../../src/bin/Debug/net48/DirectConnect"));
             Process Start()
@@ -62,7 +62,7 @@ namespace DirectConnect.Tests
             }
             finally
             {
-                first.Kill();
+                if (!first.HasExited) first.Kill();
                 xvfb.Kill();
                 Directory.Delete(home, true);
             }
