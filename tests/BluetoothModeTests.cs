@@ -166,6 +166,9 @@ namespace DirectConnect.Tests
             app.Run(() => click.Invoke(app.Form, new object[] { tray, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) }));
             Assert.True(app.Read(() => app.Form.Visible));
 
+            // Mono keeps the balloon past its window and closes it when the icon goes: let it go
+            // on the window's thread, not in a finalizer at the end of the run.
+            app.Run(() => tray.Visible = false);
             app.Dispose();
             Assert.False(app.Running);
         }
