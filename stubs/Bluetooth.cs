@@ -80,7 +80,7 @@ namespace Windows.Devices.Bluetooth
 
 namespace Windows.Devices.Bluetooth.Advertisement
 {
-    public enum BluetoothLEScanningMode { Passive, Active }
+    public enum BluetoothLEScanningMode { Active = 1 }
 
     public class BluetoothLEAdvertisement
     {
@@ -132,7 +132,7 @@ namespace Windows.Devices.Bluetooth.Advertisement
 
 namespace Windows.Devices.Enumeration
 {
-    public enum DevicePairingKinds { None = 0, ConfirmOnly = 1 }
+    public enum DevicePairingKinds { ConfirmOnly = 1 }
 
     public enum DevicePairingResultStatus { Paired, RejectedByHandler }
 

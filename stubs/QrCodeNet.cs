@@ -49,7 +49,7 @@ namespace Gma.QrCodeNet.Encoding
 
 namespace Gma.QrCodeNet.Encoding.Windows.Render
 {
-    public enum QuietZoneModules { Zero = 0, Two = 2, Four = 4 }
+    public enum QuietZoneModules { Zero = 0 }
 
     public class FixedCodeSize
     {
