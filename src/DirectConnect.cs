@@ -135,6 +135,7 @@ namespace DirectConnect
                     keyboardMode = true;
                 }
             }
+            productName?.Close();
             
         }
 
@@ -690,6 +691,7 @@ namespace DirectConnect
                 if (checkCloseKey != null)
                 {
                     var valueCheckClose = checkCloseKey.GetValue("CloseApp");
+                    checkCloseKey.Close();
                     var checkCloseString = valueCheckClose?.ToString();
 
                     if (checkCloseString == "true")
@@ -701,6 +703,7 @@ namespace DirectConnect
                         if (updateCloseKey != null)
                         {
                             updateCloseKey.SetValue("CloseApp", "false");
+                            updateCloseKey.Close();
                         }
                     }
                 }
@@ -718,7 +721,7 @@ namespace DirectConnect
 
         protected override void OnClosing(CancelEventArgs e)
         {
-            _cancellationTokenSource.Cancel();
+            if (close) _cancellationTokenSource.Cancel();
             base.OnClosing(e);
         }
 

@@ -174,13 +174,17 @@ namespace DirectConnect.Tests
         }
 
         [Fact]
-        public void CloseApp_true_closes_the_program_and_is_set_back_to_false()
+        public void CloseApp_true_closes_the_program_from_the_tray_and_is_set_back_to_false()
         {
             var app = new AppSession("CDC_Keyboard");
-            using (var key = Registry.CurrentUser.CreateSubKey(AppSession.KeyPath))
-            {
-                key.SetValue("CloseApp", "true");
-            }
+            app.Run(() => app.Form.Close());
+            // Mono keeps the balloon past its window: let it go on the window's thread.
+            app.Run(() => app.Member<NotifyIcon>("notifyIcon1").Visible = false);
+            // As another process sets it: in the file that Mono keeps the key in.
+            File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("HOME"),
+                    ".mono/registry/CurrentUser/software/code corporation/directconnect/values.xml"),
+                "<values><value name=\"ProductType\" type=\"string\">CDC_Keyboard</value>"
+                + "<value name=\"CloseApp\" type=\"string\">true</value></values>");
             AppSession.WaitFor(() => app.Running ? null : "", 5);
             using (var key = Registry.CurrentUser.OpenSubKey(AppSession.KeyPath))
             {
