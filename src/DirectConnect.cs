@@ -569,6 +569,7 @@ namespace DirectConnect
                       
 
                             disconnectBtn.InvokeIfRequired(HideDisconnectButton);
+                            devConec = false;
                             StartKeyboard();
                         }
                     }

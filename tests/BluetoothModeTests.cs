@@ -146,8 +146,9 @@ namespace DirectConnect.Tests
             Assert.False(IsPaired());
             Assert.False(app.Shown("disconnectBtn"));
             Assert.Equal(KeyboardCode(newName), app.QrText());
-            // The restart's Refresh check comes back to the window after 17 s: it must find it open.
-            Thread.Sleep(18000);
+            // The restart, off the window's thread, offers Refresh after twice 17 s when no reader comes.
+            app.WaitForText("problemlabel", "Having problems? Press the Refresh button to try again", 40);
+            Assert.True(app.Shown("refreshBtn"));
         }
 
         [Fact]
