@@ -40,12 +40,8 @@ namespace Windows.Devices.Bluetooth
         public static Task<BluetoothLEDevice> FromIdAsync(string deviceId) =>
             Task.FromResult(FindReader(r => r.Key.ToString("X12") == deviceId));
 
-        private static BluetoothLEDevice FindReader(Func<KeyValuePair<ulong, string>, bool> match)
-        {
-            foreach (var reader in ListedReaders().Where(match))
-                return new BluetoothLEDevice(reader.Key, reader.Value);
-            return null;
-        }
+        private static BluetoothLEDevice FindReader(Func<KeyValuePair<ulong, string>, bool> match) =>
+            ListedReaders().Where(match).Select(reader => new BluetoothLEDevice(reader.Key, reader.Value)).FirstOrDefault();
 
         internal static List<KeyValuePair<ulong, string>> ListedReaders()
         {

@@ -189,7 +189,7 @@ namespace DirectConnect.Tests
         [Fact]
         public void Data_from_the_device_is_passed_on_and_a_full_reader_info_packet_is_parsed()
         {
-            CodeUtil.NativeMethods.Code_Init2(NoChange);
+            Native.Code_Init2(NoChange);
             var device = NewDevice("Hid_Vendor");
             var data = new List<string>();
             device.OnDeviceDataEvent += (sender, e) => { lock (data) data.Add(e.buffer); };
