@@ -86,6 +86,7 @@ namespace DirectConnect
 
             //Check if the app is open already
             OpenInstance();
+            if (close) return;
 
             //Check if it has to close the app
             CloseProgram();

@@ -57,6 +57,8 @@ namespace DirectConnect.Tests
                 Process.Start(new ProcessStartInfo("xdotool", "key Return") { UseShellExecute = false, EnvironmentVariables = { ["DISPLAY"] = display } }).WaitForExit();
                 Assert.True(second.WaitForExit(10000));
                 Assert.Equal(0, second.ExitCode);
+                // It went no further than the message: it started no mode.
+                Assert.Null(secondOutput.Result);
                 Assert.False(first.HasExited);
             }
             finally
