@@ -62,6 +62,8 @@ namespace DirectConnect
 
         public string installerVersionName;
 
+        private BluetoothLEAdvertisementWatcher watcher;
+
         private CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
 
         private System.ComponentModel.IContainer components;
@@ -153,7 +155,8 @@ namespace DirectConnect
 
         private void Scan()
         {
-            BluetoothLEAdvertisementWatcher watcher = new BluetoothLEAdvertisementWatcher();
+            watcher?.Stop();
+            watcher = new BluetoothLEAdvertisementWatcher();
             watcher.ScanningMode = BluetoothLEScanningMode.Active;
             watcher.Received += OnAdvertisementReceived;
             watcher.Start();

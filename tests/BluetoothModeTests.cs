@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Windows.Devices.Bluetooth;
@@ -91,10 +93,24 @@ namespace DirectConnect.Tests
             Assert.Equal(prefix + "BTRDSDN\"" + name + "\"\u0003" + mode + "\u0003\u0004", app.QrText());
             Assert.False(app.Shown("disconnectBtn"));
 
-            app.AddReader("112233445566", "Code0000");
-            app.AddReader(Address, name);
-            app.WaitForText("connectedLabel", "Connected to " + name + " device.");
-            AppSession.WaitFor(() => app.Shown("disconnectBtn") && IsPaired() ? "" : null, 5);
+            // The reader comes after the second scan, 5 s after the start, and is connected once.
+            Thread.Sleep(6000);
+            var console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(output));
+            try
+            {
+                app.AddReader("112233445566", "Code0000");
+                app.AddReader(Address, name);
+                app.WaitForText("connectedLabel", "Connected to " + name + " device.");
+                AppSession.WaitFor(() => app.Shown("disconnectBtn") && IsPaired() ? "" : null, 5);
+                Thread.Sleep(2000);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Single(Regex.Matches(output.ToString(), "- " + name + " -"));
         }
 
         [Fact]
