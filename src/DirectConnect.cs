@@ -220,7 +220,6 @@ namespace DirectConnect
 
 
             //Once we are positive that the device isn't paired then:
-            DeviceIsConnected();
 
 
             void CustomPairing_PairingRequested(DeviceInformationCustomPairing Sender, DevicePairingRequestedEventArgs args)
@@ -239,6 +238,7 @@ namespace DirectConnect
             DevicePairingResult result = await device.DeviceInformation.Pairing.Custom.PairAsync(DevicePairingKinds.ConfirmOnly);
 
             Console.WriteLine(result.Status);            
+            if (result.Status == DevicePairingResultStatus.Paired) DeviceIsConnected();
             Console.WriteLine(device.ConnectionStatus);
 
         }

@@ -1,7 +1,8 @@
 // Stand-in for the Windows Runtime Bluetooth LE and pairing API (Windows.Devices.*), which Mono
 // lacks: a plain stand-in for the radio with only the members DirectConnect calls. The readers
 // nearby are the lines "<address in hex> <advertised name>" of the text file named by the
-// environment variable BLE_READERS, read afresh on each use. Pairing lasts for the process.
+// environment variable BLE_READERS, read afresh on each use. Pairing lasts for the process; a
+// reader whose name ends in " refuses" refuses it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -130,7 +131,7 @@ namespace Windows.Devices.Enumeration
 {
     public enum DevicePairingKinds { ConfirmOnly = 1 }
 
-    public enum DevicePairingResultStatus { Paired, RejectedByHandler }
+    public enum DevicePairingResultStatus { Paired, ConnectionRejected, RejectedByHandler }
 
     public class DeviceInformation
     {
@@ -175,15 +176,16 @@ namespace Windows.Devices.Enumeration
 
         public event Action<DeviceInformationCustomPairing, DevicePairingRequestedEventArgs> PairingRequested;
 
-        /// <summary>Raises PairingRequested and pairs only if a handler accepts.</summary>
+        /// <summary>Raises PairingRequested and pairs only if a handler accepts and the reader does not refuse.</summary>
         public Task<DevicePairingResult> PairAsync(DevicePairingKinds pairingKindsSupported)
         {
             var request = new DevicePairingRequestedEventArgs();
             PairingRequested?.Invoke(this, request);
-            if (request.Accepted)
+            bool refused = Bluetooth.BluetoothLEDevice.ListedReaders().Any(reader => reader.Key == _address && reader.Value.EndsWith(" refuses"));
+            if (request.Accepted && !refused)
                 Bluetooth.BluetoothLEDevice.SetPaired(_address, true);
-            return Task.FromResult(new DevicePairingResult(
-                request.Accepted ? DevicePairingResultStatus.Paired : DevicePairingResultStatus.RejectedByHandler));
+            return Task.FromResult(new DevicePairingResult(!request.Accepted ? DevicePairingResultStatus.RejectedByHandler
+                : refused ? DevicePairingResultStatus.ConnectionRejected : DevicePairingResultStatus.Paired));
         }
     }
 

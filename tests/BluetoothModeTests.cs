@@ -114,12 +114,15 @@ namespace DirectConnect.Tests
         }
 
         [Fact]
-        public void Refresh_is_offered_when_no_reader_comes_and_starts_again_with_a_new_name()
+        public void Refresh_is_offered_when_no_reader_pairs_and_starts_again_with_a_new_name()
         {
             using var app = new AppSession("CDC_Keyboard");
             string name = app.NewName();
+            app.AddReader(Address, name + " refuses");
             app.WaitForText("problemlabel", "Having problems? Press the Refresh button to try again", 20);
             Assert.True(app.Shown("refreshBtn"));
+            Assert.False(app.Shown("disconnectBtn"));
+            Assert.StartsWith("New device name: " + name, app.Text("connectedLabel"));
 
             app.Click("refreshBtn");
             Assert.NotEqual(name, app.NewName());
