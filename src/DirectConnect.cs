@@ -284,6 +284,7 @@ namespace DirectConnect
         private void StartKeyboard()
         {
             keyboardMode = true;
+            UARTMode = false;
 
             refreshBtn.InvokeIfRequired(() =>
             {

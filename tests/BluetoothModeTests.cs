@@ -146,7 +146,7 @@ namespace DirectConnect.Tests
         [Fact]
         public void A_lost_reader_is_looked_for_again_and_after_ten_seconds_keyboard_mode_starts_again()
         {
-            using var app = new AppSession("CDC_Keyboard");
+            using var app = new AppSession("CDC_UART");
             string name = Connect(app);
             // A reader is watched for once it has been seen connected.
             AppSession.WaitFor(() => app.Form.checking ? null : "", 5);
@@ -166,6 +166,7 @@ namespace DirectConnect.Tests
             Assert.False(IsPaired());
             Assert.False(app.Shown("disconnectBtn"));
             Assert.Equal(KeyboardCode(newName), app.QrText());
+            Assert.False(app.Form.UARTMode);
             // The restart, off the window's thread, offers Refresh after twice 17 s when no reader comes.
             app.WaitForText("problemlabel", "Having problems? Press the Refresh button to try again", 40);
             Assert.True(app.Shown("refreshBtn"));
