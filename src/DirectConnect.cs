@@ -625,7 +625,10 @@ namespace DirectConnect
             renderer.WriteToStream(qrCode.Matrix, ImageFormat.Png, stream);
             Bitmap imagen = new Bitmap(new Bitmap(stream), new Size(200, 200));
 
-            imagePanel.BackgroundImage = imagen;
+            imagePanel.InvokeIfRequired(() =>
+            {
+                imagePanel.BackgroundImage = imagen;
+            });
 
             infoLabel.InvokeIfRequired(() =>
             {
@@ -997,7 +1000,10 @@ namespace DirectConnect
 
             devConec = true;
 
-            refreshBtn.Visible = false;
+            refreshBtn.InvokeIfRequired(() =>
+            {
+                refreshBtn.Visible = false;
+            });
             problemlabel.InvokeIfRequired(() =>
             {
                 problemlabel.Text = null;

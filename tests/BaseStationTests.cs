@@ -1,4 +1,5 @@
 using System.IO;
+using System.Windows.Forms;
 using Xunit;
 
 namespace DirectConnect.Tests
@@ -46,9 +47,15 @@ namespace DirectConnect.Tests
             app.Put("event", "11\n" + Devices(reader));
             Assert.Equal("2C3D BTRDXCC", WaitForCommands(app, 5)[4]);
 
+            var panel = app.Member<Panel>("imagePanel");
+            bool? offThread = null;
+            app.Run(() => panel.BackgroundImageChanged += (sender, e) => offThread = panel.InvokeRequired);
             app.Put("2C3D.data", "<BT BA=\"000BEF445566\"/>");
-            app.WaitForText("connectedLabel", "Base Station name: A271 000BEF445566");
+            AppSession.WaitFor(() => offThread?.ToString(), 15);
+            Assert.Equal("Base Station name: A271 000BEF445566", app.Text("connectedLabel"));
             Assert.Equal(BaseCode("000BEF445566"), app.QrText());
+            // The code arrives on the device's thread and is shown on the window's.
+            Assert.False(offThread);
         }
     }
 }
