@@ -820,7 +820,6 @@ namespace DirectConnect
 
                         DeviceList.Remove(reader);
                         Console.WriteLine($"{DateTime.Now}: Disconnected from Device {reader.SerialNumber}");
-                        return null;
                     }
                 }
 
