@@ -181,11 +181,12 @@ namespace Windows.Devices.Enumeration
         {
             var request = new DevicePairingRequestedEventArgs();
             PairingRequested?.Invoke(this, request);
-            bool refused = Bluetooth.BluetoothLEDevice.ListedReaders().Any(reader => reader.Key == _address && reader.Value.EndsWith(" refuses"));
-            if (request.Accepted && !refused)
+            var status = !request.Accepted ? DevicePairingResultStatus.RejectedByHandler
+                : Bluetooth.BluetoothLEDevice.ListedReaders().Any(reader => reader.Key == _address && reader.Value.EndsWith(" refuses"))
+                    ? DevicePairingResultStatus.ConnectionRejected : DevicePairingResultStatus.Paired;
+            if (status == DevicePairingResultStatus.Paired)
                 Bluetooth.BluetoothLEDevice.SetPaired(_address, true);
-            return Task.FromResult(new DevicePairingResult(!request.Accepted ? DevicePairingResultStatus.RejectedByHandler
-                : refused ? DevicePairingResultStatus.ConnectionRejected : DevicePairingResultStatus.Paired));
+            return Task.FromResult(new DevicePairingResult(status));
         }
     }
 
