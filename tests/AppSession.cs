@@ -94,8 +94,13 @@ namespace DirectConnect.Tests
             File.Move(file + ".tmp", file);
         }
 
-        /// <summary>The text of the QR code shown, decoded by zbarimg.</summary>
-        public string QrText()
+        /// <summary>
+        /// The text of the QR code shown, decoded by zbarimg. A mode started off the window's thread
+        /// shows its name before its code: this waits up to 5 s for a code.
+        /// </summary>
+        public string QrText() => WaitFor(() => DecodeQr() is string text && text != "" ? text : null, 5);
+
+        private string DecodeQr()
         {
             string file = Path.Combine(Dir, "qr.png");
             Run(() =>
