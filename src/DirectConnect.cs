@@ -188,9 +188,6 @@ namespace DirectConnect
 
                 Console.WriteLine(deviceId);
 
-                var deviceInformation = device.DeviceInformation;
-                var deviceName2 = deviceInformation.Name;
-
                 Console.WriteLine("---------------------- " + eventArgs.Advertisement.LocalName + " ----------------------");
 
 
@@ -257,8 +254,7 @@ namespace DirectConnect
                 {
                     disconnectBtn.Visible = true;
 
-                    Bitmap imageConnected = Resources.connectedpic;
-                    imagePanel.BackgroundImage = imageConnected;
+                    imagePanel.BackgroundImage = Resources.connectedpic;
 
                     connectedLabel.Text = "Connected to " + deviceNewName + " device.";
 
@@ -317,13 +313,12 @@ namespace DirectConnect
             Console.WriteLine(newRandomName);
 
             QrEncoder qrEncoder = new(ErrorCorrectionLevel.H);
-            var matrix = qrEncoder.TryEncode(barcodeConfiguration, out var qrCode);
+            qrEncoder.TryEncode(barcodeConfiguration, out var qrCode);
 
             using var stream = new MemoryStream();
             var renderer = new GraphicsRenderer(new FixedCodeSize(400, QuietZoneModules.Zero), Brushes.Black, Brushes.White);
             renderer.WriteToStream(qrCode.Matrix, ImageFormat.Png, stream);
-            Bitmap bitmapo = new Bitmap(stream);
-            Bitmap imagen = new Bitmap(bitmapo, new Size(200, 200));
+            Bitmap imagen = new Bitmap(new Bitmap(stream), new Size(200, 200));
 
             imagePanel.InvokeIfRequired(() =>
             {
@@ -377,8 +372,7 @@ namespace DirectConnect
             var renderer = new GraphicsRenderer(new FixedCodeSize(400, QuietZoneModules.Zero), Brushes.Black, Brushes.White);
             using MemoryStream stream = new MemoryStream();
             renderer.WriteToStream(qrCode.Matrix, ImageFormat.Png, stream);
-            Bitmap bitmapo = new Bitmap(stream);
-            Bitmap imagen = new Bitmap(bitmapo, new Size(200, 200));
+            Bitmap imagen = new Bitmap(new Bitmap(stream), new Size(200, 200));
 
             imagePanel.InvokeIfRequired(() =>
             {
@@ -432,8 +426,7 @@ namespace DirectConnect
 
             imagePanel.InvokeIfRequired(() =>
             {
-                Bitmap imageBase = Resources.BasePic;
-                imagePanel.BackgroundImage = imageBase;
+                imagePanel.BackgroundImage = Resources.BasePic;
                 imagePanel.BackgroundImageLayout = ImageLayout.Zoom;
             });
 
@@ -1081,9 +1074,7 @@ namespace DirectConnect
                 Console.WriteLine(address);
                 
                 baseName = "A271 " + address;
-                string baseData = address;
-
-                BaseScreen(baseName, baseData);
+                BaseScreen(baseName, address);
 
 
             }
@@ -1098,12 +1089,11 @@ namespace DirectConnect
         {
 
   
-            StringBuilder dataBuffOrigin = new StringBuilder(65536 + 10);
             if (buffsize == 0x00) { return null; } /// If data is empty return
             
             
             // Gets the data from the bufferPtr, then formats it with a NULL scalar value, producing a string
-            string strData = Marshal.PtrToStringAnsi(bufferData, (int)buffsize);
+            string strData = Marshal.PtrToStringAnsi(bufferData, buffsize);
             if (string.IsNullOrEmpty(strData))
             {
 
@@ -1132,7 +1122,7 @@ namespace DirectConnect
             foreach (XmlNode deviceNode in xmlDocument.SelectSingleNode("CodeDevices").ChildNodes)
             {
 
-                CodeDevice8200 device = new CodeDevice8200(deviceNode.InnerXml.ToString());
+                CodeDevice8200 device = new CodeDevice8200(deviceNode.InnerXml);
                 StringBuilder resultString = new StringBuilder(65536);
 
 
@@ -1141,7 +1131,7 @@ namespace DirectConnect
                     if (device.DeviceType == CommunicationMode.UsbHidBaseStation)
                     {
                         Code_GetBaseStationInfo(device._deviceHandle, resultString, resultString.Capacity);
-                        Console.WriteLine((object)resultString);
+                        Console.WriteLine(resultString);
                     }
                     else
                     {
