@@ -29,7 +29,7 @@ namespace DirectConnect
     public class DirectConnect : Form
     {
         //Bluetooth
-        public BluetoothLEDevice deviceIdGlobal;
+        public BluetoothLEDevice readerDevice;
         public bool devConec;
         public bool close;
         public bool keyboardMode;
@@ -208,7 +208,7 @@ namespace DirectConnect
                 throw new ArgumentNullException("error");
             }
             
-            deviceIdGlobal = device;
+            readerDevice = device;
 
             if (device.DeviceInformation.Pairing.IsPaired == true)
             {
@@ -484,14 +484,14 @@ namespace DirectConnect
             if (keyboardMode)
             {
                 checking = true;
-                await deviceIdGlobal.DeviceInformation.Pairing.UnpairAsync();
+                await readerDevice.DeviceInformation.Pairing.UnpairAsync();
                 StartKeyboard();
             }
 
             if (UARTMode)
             {
                 checking = true;
-                await deviceIdGlobal.DeviceInformation.Pairing.UnpairAsync();
+                await readerDevice.DeviceInformation.Pairing.UnpairAsync();
                 StartUART();
             }
 
@@ -524,14 +524,14 @@ namespace DirectConnect
                 if (deviceId != null)
                 {
 
-                    var connectionStatus = deviceIdGlobal.ConnectionStatus;
-                    var jj = connectionStatus.ToString();
-                    Console.WriteLine("here is: " + jj);
+                    var connectionStatus = readerDevice.ConnectionStatus;
+                    var statusText = connectionStatus.ToString();
+                    Console.WriteLine("here is: " + statusText);
 
 
-                    if (jj == "Disconnected" && checking == false)
+                    if (statusText == "Disconnected" && checking == false)
                     {
-                        await deviceIdGlobal.DeviceInformation.Pairing.UnpairAsync();
+                        await readerDevice.DeviceInformation.Pairing.UnpairAsync();
 
                         checking = true;
                         Bitmap imagenDisc = Resources.discPic;
@@ -554,11 +554,11 @@ namespace DirectConnect
 
                         await Task.Delay(5000);
                         await Task.Delay(5000);
-                        var connectionStatus2 = deviceIdGlobal.ConnectionStatus;
+                        var connectionStatus2 = readerDevice.ConnectionStatus;
                         if (connectionStatus2.ToString() == "Disconnected")
                         {
 
-                            await deviceIdGlobal.DeviceInformation.Pairing.UnpairAsync();
+                            await readerDevice.DeviceInformation.Pairing.UnpairAsync();
 
                             void HideDisconnectButton()
                             {
@@ -573,11 +573,10 @@ namespace DirectConnect
                     }
 
 
-                    if (jj == "Connected")
+                    if (statusText == "Connected")
                     {
                         checking = false;
                     }
-                    jj = null;
 
                 }
                 else
@@ -1065,9 +1064,9 @@ namespace DirectConnect
         {
             buffer = receiveDataBufferHelper(bufferPtr, buffsize);
             
-            string data2 = "BA";
+            string addressField = "BA";
 
-            if (buffer != null && buffer.Contains(data2) == true)
+            if (buffer != null && buffer.Contains(addressField) == true)
             {
                 string pattern = "000BEF(\\w+)";
                 string address = Regex.Match(buffer, pattern).Value;
