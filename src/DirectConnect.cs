@@ -534,7 +534,6 @@ namespace DirectConnect
                         await readerDevice.DeviceInformation.Pairing.UnpairAsync();
 
                         checking = true;
-                        Bitmap imagenDisc = Resources.discPic;
 
                         void ShowLookingAgain()
                         {
@@ -543,7 +542,7 @@ namespace DirectConnect
 
                         void ShowDisconnectedPicture()
                         {
-                            imagePanel.BackgroundImage = imagenDisc;
+                            imagePanel.BackgroundImage = Resources.discPic;
                             Show();
                             checking = true;
                             Scan();
@@ -976,11 +975,9 @@ namespace DirectConnect
                 disconnectBtn.Visible = true;
             });
 
-            Bitmap imagenCon = Resources.connectedpic;
-
             imagePanel.InvokeIfRequired(() =>
             {
-                imagePanel.BackgroundImage = imagenCon;
+                imagePanel.BackgroundImage = Resources.connectedpic;
             });
 
             connectedLabel.InvokeIfRequired(() =>
