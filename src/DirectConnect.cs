@@ -1188,6 +1188,9 @@ namespace DirectConnect
         {
             if (disposing && (components != null))
             {
+                // Under Mono the tray icon is not added to components: let it go here, on the
+                // window's thread, not in its finalizer at exit, which hangs or throws in X.
+                notifyIcon1.Dispose();
                 components.Dispose();
             }
             base.Dispose(disposing);

@@ -188,11 +188,12 @@ namespace DirectConnect.Tests
             app.Run(() => click.Invoke(app.Form, new object[] { tray, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) }));
             Assert.True(app.Read(() => app.Form.Visible));
 
-            // Mono keeps the balloon past its window and closes it when the icon goes: let it go
-            // on the window's thread, not in a finalizer at the end of the run.
-            app.Run(() => tray.Visible = false);
+            // Exit lets the icon go on the window's thread, not in a finalizer at the end of the run.
+            bool released = false;
+            tray.Disposed += (sender, e) => released = true;
             app.Dispose();
             Assert.False(app.Running);
+            Assert.True(released);
         }
 
         [Fact]
@@ -200,8 +201,6 @@ namespace DirectConnect.Tests
         {
             var app = new AppSession("CDC_Keyboard");
             app.Run(() => app.Form.Close());
-            // Mono keeps the balloon past its window: let it go on the window's thread.
-            app.Run(() => app.Member<NotifyIcon>("notifyIcon1").Visible = false);
             // As another process sets it: in the file that Mono keeps the key in.
             File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("HOME"),
                     ".mono/registry/CurrentUser/software/code corporation/directconnect/values.xml"),
